@@ -127,19 +127,22 @@ namespace OctovaultXSetup
 
         private static string ValidateDestination(string value)
         {
+            // Where the system has no drive letters, a path rooted at "/" takes the place of "X:\".
+            bool driveLetters = Path.VolumeSeparatorChar == ':';
             if (string.IsNullOrWhiteSpace(value) || !Path.IsPathRooted(value) || value.StartsWith("\\\\") ||
-                !Regex.IsMatch(value, "^[A-Za-z]:[\\\\/]"))
+                !Regex.IsMatch(value, driveLetters ? "^[A-Za-z]:[\\\\/]" : "^/"))
                 throw new InvalidOperationException("Choose an absolute folder on a local drive.");
 
-            // Example: "C:\" becomes "C:" (length 2) and is refused, so a drive root is never the
-            // target. A colon after index 1 would select an alternate data stream.
+            // Example: "C:\" becomes "C:" (length 2) and "/" becomes "" (length 0), and both are
+            // refused, so a drive root is never the target. A colon after index 1 would select an
+            // alternate data stream.
             string full = Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             if (full.Length < 4 || full.Length > 210 || full.IndexOf(':', 2) >= 0)
                 throw new InvalidOperationException("Choose a shorter, ordinary local destination folder.");
 
-            // Skips the "X:\" prefix, so "D:\Apps\Vault" yields "Apps" and "Vault", and each is
-            // checked like a payload segment.
-            string[] parts = full.Substring(3).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Skips the "X:\" (or "/") prefix, so "D:\Apps\Vault" yields "Apps" and "Vault", and
+            // each is checked like a payload segment.
+            string[] parts = full.Substring(driveLetters ? 3 : 1).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             foreach (string part in parts) SafeRelative(part);
 
             // The target must not exist yet. Install checks this again right before moving staging
