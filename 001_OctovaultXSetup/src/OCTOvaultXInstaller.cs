@@ -478,7 +478,7 @@ namespace OctovaultXSetup
             BackColor = Color.FromArgb(248, 246, 240);
 
             Label heading = new Label { Text = "Your local AI brain time-machine.", Location = new Point(28, 24), Size = new Size(595, 40), Font = new Font("Georgia", 22F), ForeColor = Color.FromArgb(15, 45, 37) };
-            Label edition = new Label { Text = Program.EditionSubtitle, Location = new Point(30, 76), Size = new Size(590, 32), ForeColor = Color.FromArgb(28, 25, 23) };
+            Label edition = new Label { Text = Program.EditionSubtitle, Location = new Point(30, 76), Size = new Size(590, 32), ForeColor = Color.FromArgb(28, 25, 23), UseMnemonic = false };
             Label note = new Label { Text = "100% Local-First Custody: Your conversations, SQLite brains, and vaults stay strictly on your own drives and personal Google Cloud mount. Existing folders and saved work are never overwritten.", Location = new Point(30, 118), Size = new Size(590, 52), ForeColor = Color.FromArgb(120, 53, 15) };
             Label destinationLabel = new Label { Text = "Install into a new folder", Location = new Point(30, 188), Size = new Size(560, 24), Font = new Font("Segoe UI", 10F, FontStyle.Bold), ForeColor = Color.FromArgb(28, 25, 23) };
             
@@ -516,6 +516,8 @@ namespace OctovaultXSetup
 
             eulaAccept.Text = "I accept the 4-Pillar Legal Exemption Shield & EULA ($0.00 Free / $9.99 Pro Liability Cap)";
             eulaAccept.Checked = true;
+            // These texts hold a literal "&", which would otherwise mark a mnemonic and vanish.
+            eulaAccept.UseMnemonic = false;
             eulaAccept.Location = new Point(30, 360);
             eulaAccept.Size = new Size(590, 28);
             // While installing, the button stays disabled whatever the checkbox state.
@@ -526,6 +528,7 @@ namespace OctovaultXSetup
             
             status.Location = new Point(30, 438);
             status.Size = new Size(425, 80);
+            status.UseMnemonic = false;
             status.Text = "Ready to install. Existing folders and saved work will never be overwritten.";
             
             install.Text = "Install OCTOvaultX";

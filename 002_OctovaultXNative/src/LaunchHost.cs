@@ -142,7 +142,10 @@ namespace OctovaultXNative
                 WriteRuntimeReceipt(pid, headlessCheck);
 
                 if (!noBrowser) {
-                    ProcessStartInfo psi = new ProcessStartInfo(StudioUrl);
+                    // Mono does not hand a URL to the desktop's handler itself, so on Unix xdg-open
+                    // gets it.
+                    ProcessStartInfo psi = Environment.OSVersion.Platform == PlatformID.Unix
+                        ? new ProcessStartInfo("xdg-open", StudioUrl) : new ProcessStartInfo(StudioUrl);
                     psi.UseShellExecute = true;
                     Process.Start(psi);
                 }
