@@ -516,7 +516,8 @@ namespace OctovaultXSetup
 
             eulaAccept.Text = "I accept the 4-Pillar Legal Exemption Shield & EULA ($0.00 Free / $9.99 Pro Liability Cap)";
             eulaAccept.Checked = true;
-            // These texts hold a literal "&", which would otherwise mark a mnemonic and vanish.
+            // The edition, agreement and status texts hold a literal "&", which would otherwise
+            // mark a mnemonic and vanish.
             eulaAccept.UseMnemonic = false;
             eulaAccept.Location = new Point(30, 360);
             eulaAccept.Size = new Size(590, 28);
