@@ -43,10 +43,11 @@ namespace OctovaultXStubs
             if (closePrevious && File.Exists(receipt))
             {
                 Dictionary<string, object> status = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(receipt));
-                object pid;
-                if (status != null && status.TryGetValue("enginePid", out pid) && Convert.ToInt32(pid) > 0)
+                object value;
+                int pid = status != null && status.TryGetValue("enginePid", out value) ? Convert.ToInt32(value) : 0;
+                if (pid > 0)
                 {
-                    try { using (Process engine = Process.GetProcessById(Convert.ToInt32(pid))) engine.Kill(); }
+                    try { using (Process engine = Process.GetProcessById(pid)) engine.Kill(); }
                     catch (ArgumentException) { } // no longer running
                 }
             }

@@ -5,7 +5,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Text;
 
 namespace OctovaultXStubs
 {
