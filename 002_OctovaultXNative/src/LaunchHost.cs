@@ -81,14 +81,14 @@ namespace OctovaultXNative
 
             Process p = Process.Start(psi);
 
-            // Quick wait for listener to bind
+            // Quick wait for listener to bind; an engine that never binds is a failed start.
             for (int i = 0; i < 20; i++) {
                 if (IsPortListening(StudioPort)) {
-                    break;
+                    return p != null ? p.Id : 0;
                 }
                 Thread.Sleep(150);
             }
-            return p != null ? p.Id : 0;
+            throw new InvalidOperationException("The background engine did not start listening on port " + StudioPort + ".");
         }
 
         private static void WriteRuntimeReceipt(int pid, bool headlessCheck) {

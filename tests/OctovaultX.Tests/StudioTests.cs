@@ -45,7 +45,7 @@ namespace OctovaultX.Tests
         }
 
         [Fact]
-        public void HeadlessCheckStartsNoEngineAndAMissingEngineFails()
+        public void HeadlessCheckStartsNoEngineAndAMissingOrFailingEngineFails()
         {
             string installation = Program.Install(Path.Combine(Run.NewFolder(), "OCTOvaultX"), null);
             string studio = Path.Combine(installation, "OCTOvaultX-Studio.exe");
@@ -55,6 +55,11 @@ namespace OctovaultX.Tests
             Assert.Equal(0, receipt["enginePid"]);
 
             Directory.Delete(Path.Combine(installation, ".runtime"), true);
+            // An engine that exits at once, as the upgrade tool does on "--serve", never binds the port.
+            File.Copy(Path.Combine(installation, "runtime", "OCTOvaultX-Upgrade.exe"), Path.Combine(installation, "octovaultx.exe"), true);
+            Assert.Equal(1, Run.Mono(studio, "--no-browser"));
+            Assert.False(Directory.Exists(Path.Combine(installation, ".runtime")));
+
             File.Delete(Path.Combine(installation, "octovaultx.exe"));
             Assert.Equal(1, Run.Mono(studio, "--no-browser"));
             Assert.False(Directory.Exists(Path.Combine(installation, ".runtime")));
