@@ -213,7 +213,7 @@ namespace OctovaultXSetup
             {
                 Directory.CreateDirectory(folder);
                 string logPath = Path.Combine(folder, "install-diagnostics.log");
-                File.WriteAllLines(logPath, lines.ToArray(), new UTF8Encoding(false));
+                File.WriteAllLines(logPath, lines, new UTF8Encoding(false));
             }
             catch { }
         }
@@ -538,7 +538,7 @@ namespace OctovaultXSetup
             install.BackColor = Color.FromArgb(31, 111, 92);
             install.ForeColor = Color.White;
             install.FlatStyle = FlatStyle.Flat;
-            install.Click += new System.EventHandler(InstallClicked);
+            install.Click += InstallClicked;
 
             Controls.AddRange(new Control[] { heading, edition, note, destinationLabel, destination, browse, migrate, migrateNote, launch, eulaAccept, progress, status, install });
             FormClosing += delegate(object sender, FormClosingEventArgs e)
@@ -603,7 +603,7 @@ namespace OctovaultXSetup
                 install.Enabled = true;
                 // Removing the same method detaches the original handler, so the button now only
                 // closes the form.
-                install.Click -= new System.EventHandler(InstallClicked);
+                install.Click -= InstallClicked;
                 install.Click += delegate { Close(); };
                 
                 if (launch.Checked)
