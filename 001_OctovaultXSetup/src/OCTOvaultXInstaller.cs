@@ -45,7 +45,6 @@ namespace OctovaultXSetup
         private static int Main(string[] args)
         {
             bool noLaunch = false;
-            bool silent = false;
             bool explicitTarget = false;
             string target = null;
             string upgradeFrom = null;
