@@ -11,7 +11,7 @@ namespace OctovaultXNative
     {
         // Allowed root is directory containing exe
         private static readonly string InstallRoot = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-        private static readonly string StudioUrl = "http://127.0.0.1:7865";
+        private static readonly string StudioUrl = "http://127.0.0.1:" + StudioPort;
         private const int StudioPort = 7865;
 
         /// <summary>
